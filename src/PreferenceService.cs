@@ -165,6 +165,12 @@ namespace PreferenceLibraryCore
                             result = (T)Convert.ChangeType(valueStr, typeof(T));
                             break;
 
+                        // DateTime and byte[] are kept as given, so they are read back through
+                        // their JSON form.
+                        case var _ when type == typeof(DateTime) || type == typeof(byte[]):
+                            result = JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(pref.Value, _jsonSettings), _jsonSettings);
+                            break;
+
                         default:
                             // Other types read the JSON text written by AddOrUpdateAsync.
                             result = JsonConvert.DeserializeObject<T>(valueStr, _jsonSettings);
