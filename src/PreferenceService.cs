@@ -9,6 +9,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace PreferenceLibraryCore
@@ -29,6 +30,9 @@ namespace PreferenceLibraryCore
         private ConcurrentDictionary<string, PreferenceModel> _prefs;
         private readonly JsonSerializerSettings _jsonSettings;
         private FileSystemWatcher _watcher;
+        // A reload and an add or remove with its save run one at a time, so a reload never swaps in
+        // file content that misses a newer entry.
+        private readonly SemaphoreSlim _lock = new SemaphoreSlim(1, 1);
 
         DateTime _lastRead = DateTime.MinValue;
         static readonly TimeSpan DebounceTime = TimeSpan.FromMilliseconds(1000);
@@ -58,6 +62,7 @@ namespace PreferenceLibraryCore
                 //Sets up a file system watcher to listen for changes in Json Files
                 CheckChangeOnPreferenceJsonFile();
                 IsFilePreferencesJsonExists = true;
+                await _lock.WaitAsync();
                 try
                 {
                     using var reader = new StreamReader(fullPath, Encoding.UTF8);
@@ -89,6 +94,10 @@ namespace PreferenceLibraryCore
                     errorMessages.IsError = true;
                     errorMessages.ErrorMessage = ex.Message;
                 }
+                finally
+                {
+                    _lock.Release();
+                }
             }
             return errorMessages;
         }
@@ -106,15 +115,31 @@ namespace PreferenceLibraryCore
                 Comment = comment 
             };
             // An existing entry with the same name is replaced outright.
-            _prefs.AddOrUpdate(name, pref, (key, oldValue) => pref);
-            await SaveAsync();
+            await _lock.WaitAsync();
+            try
+            {
+                _prefs.AddOrUpdate(name, pref, (key, oldValue) => pref);
+                await SaveAsync();
+            }
+            finally
+            {
+                _lock.Release();
+            }
             return pref;
         }
 
         public async Task RemoveAsync(string name)
         {
-            _prefs.TryRemove(name, out _);
-            await SaveAsync();
+            await _lock.WaitAsync();
+            try
+            {
+                _prefs.TryRemove(name, out _);
+                await SaveAsync();
+            }
+            finally
+            {
+                _lock.Release();
+            }
         }
 
         /// <summary>
@@ -154,11 +179,11 @@ namespace PreferenceLibraryCore
                     var type = typeof(T);
                     switch (type)
                     {
-                        // Decimal and double are parsed with "." as the separator, so "3.5" gives
-                        // 3.5 in any culture.
+                        // Decimal and double are written and parsed with "." as the separator, so
+                        // "3.5" and 3.5 give 3.5 in any culture.
                         case var _ when type == typeof(decimal) || type == typeof(double):
                             var decimalSeperator = new NumberFormatInfo { NumberDecimalSeparator = "." };
-                            result = (T)Convert.ChangeType(decimal.Parse(valueStr, decimalSeperator), typeof(T));
+                            result = (T)Convert.ChangeType(Convert.ToString(pref.Value, decimalSeperator), typeof(T), decimalSeperator);
                             break;
 
                         case var _ when type.IsPrimitive || type == typeof(string):

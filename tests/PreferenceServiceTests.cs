@@ -103,6 +103,8 @@ namespace PreferenceLibraryCore.Tests
             var when = new DateTime(2026, 12, 14, 10, 30, 0);
             var service = new PreferenceService(_dir);
             await service.AddOrUpdateAsync("Price", "3.5");
+            await service.AddOrUpdateAsync("Zoom", 1.25);
+            await service.AddOrUpdateAsync("Tiny", 1e-7);
             await service.AddOrUpdateAsync("Count", 7);
             await service.AddOrUpdateAsync("Enabled", true);
             await service.AddOrUpdateAsync("When", when);
@@ -116,6 +118,9 @@ namespace PreferenceLibraryCore.Tests
             {
                 Assert.Equal(3.5m, reader.Get<decimal>("Price"));
                 Assert.Equal(3.5, reader.Get<double>("Price"));
+                Assert.Equal(1.25m, reader.Get<decimal>("Zoom"));
+                Assert.Equal(1.25, reader.Get<double>("Zoom"));
+                Assert.Equal(1e-7, reader.Get<double>("Tiny"));
                 Assert.Equal(7, reader.Get<int>("Count"));
                 Assert.True(reader.Get<bool>("Enabled"));
                 Assert.Equal(when, reader.Get<DateTime>("When"));
@@ -140,6 +145,15 @@ namespace PreferenceLibraryCore.Tests
                 await Task.Delay(200);
             }
             Assert.Equal("Light", service.Get<string>("Theme"));
+
+            // An entry added while a reload runs is kept.
+            for (var i = 0; i < 500; i++)
+            {
+                var add = Task.Run(() => service.AddOrUpdateAsync("P" + i, i));
+                await service.LoadAsync();
+                await add;
+                Assert.Equal(i, service.Get<int>("P" + i));
+            }
         }
     }
 }
