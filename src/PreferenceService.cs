@@ -49,7 +49,7 @@ namespace PreferenceLibraryCore
         }
         public async Task<ErrorModel> LoadAsync()
         {
-            var errorMessages = new ErrorModel();
+            var errorModel = new ErrorModel();
             var fullPath = Path.Combine(_path, PrefFileName);
             
             // With no file, no watcher is started, the current entries stay as they are, and no
@@ -77,27 +77,27 @@ namespace PreferenceLibraryCore
                 catch (JsonReaderException ex)
                 {
                     _log.Error(ex, $"PreferenceLibrary Json Error: {ex.Message}");
-                    errorMessages.IsError = true;
-                    errorMessages.ErrorMessage = ex.Message;
+                    errorModel.IsError = true;
+                    errorModel.ErrorMessage = ex.Message;
                 }
                 catch (IOException ex)
                 {
                     _log.Error(ex, $"PreferenceLibrary IO Error: {ex.Message}");
-                    errorMessages.IsError = true;
-                    errorMessages.ErrorMessage = ex.Message;
+                    errorModel.IsError = true;
+                    errorModel.ErrorMessage = ex.Message;
                 }
                 catch (Exception ex)
                 {
                     _log.Error(ex, $"PreferenceLibrary Error: {ex.Message}");
-                    errorMessages.IsError = true;
-                    errorMessages.ErrorMessage = ex.Message;
+                    errorModel.IsError = true;
+                    errorModel.ErrorMessage = ex.Message;
                 }
                 finally
                 {
                     _lock.Release();
                 }
             }
-            return errorMessages;
+            return errorModel;
         }
 
         public async Task<PreferenceModel> AddOrUpdateAsync(string name, object value, string comment = null)
