@@ -54,8 +54,7 @@ namespace PreferenceLibraryCore
             
             // With no file, no watcher is started, the current entries stay as they are, and no
             // error is reported.
-            var isFile = File.Exists(fullPath);
-            if (isFile)
+            if (File.Exists(fullPath))
             {
                 //Sets up a file system watcher to listen for changes in Json Files
                 CheckChangeOnPreferenceJsonFile();
